@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+
+namespace Misadex.IntegrationHub.Models;
+
+/// <summary>
+/// Serialised as names, so renaming a member changes the JSON.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum CommandRecipientType
+{
+    Unset,
+    Arm,
+    PolyArm
+}
