@@ -14,9 +14,16 @@ namespace Misadex.IntegrationHub.Models;
 /// </summary>
 public class ArmLogFormatter:ITextFormatter
 {
-    private string _armId;
+    private string? _armId;
 
-    public ArmLogFormatter(string armId)
+    /// <summary>
+    /// With no arm id, each event's own "ArmId" property is used.
+    /// </summary>
+    public ArmLogFormatter() : this(null)
+    {
+    }
+
+    public ArmLogFormatter(string? armId)
     {
         _armId = armId;
     }
@@ -28,9 +35,9 @@ public class ArmLogFormatter:ITextFormatter
         output.Write(JsonSerializer.Serialize(message));
     }
 
-    public static ArmLogMessage ToMessage(LogEvent logEvent, string armId)
+    public static ArmLogMessage ToMessage(LogEvent logEvent, string? armId)
     {
-        string fallbackArmId = armId;
+        string? fallbackArmId = armId;
         // The constructor ArmId wins; the event's "ArmId" property is read only when it is null or
         // whitespace.
         if (string.IsNullOrWhiteSpace(armId))
