@@ -92,7 +92,9 @@ public class ArmHeartbeatTracker
 			if (!response.IsSuccessStatusCode)
 			{
 				Log.Warning("The ork refused the heartbeat of {Id}: {Status}", Id, (int)response.StatusCode);
+				return;
 			}
+			OnHeartbeatSent();
 		}
 		catch (Exception e)
 		{
@@ -117,6 +119,13 @@ public class ArmHeartbeatTracker
 		heartbeat.PoisonMessages = Interlocked.Read(ref _poison);
 		heartbeat.MessagesSent = Interlocked.Read(ref _sent);
 		return heartbeat;
+	}
+
+	/// <summary>
+	/// Called after the ork took a heartbeat.
+	/// </summary>
+	protected virtual void OnHeartbeatSent()
+	{
 	}
 
 	/// <summary>

@@ -19,7 +19,7 @@ namespace Misadex.IntegrationHub.ArmService.SelfUpdate;
 /// </para>
 /// <para>
 /// Any failure says how far it got: <see cref="HostUpdateState.Failed"/> when the version could not be taken, and
-/// <see cref="HostUpdateState.Skipped"/> when updates are locked on this machine.
+/// <see cref="HostUpdateState.Refused"/> when updates are locked on this machine.
 /// </para>
 /// </remarks>
 public sealed class HostUpdater
@@ -88,10 +88,10 @@ public sealed class HostUpdater
     private async Task<HostUpdateOutcome> attemptAsync(Action<Version> learnt, CancellationToken ct)
     {
         // The lock is read on every attempt, so a lock set between retries turns the outcome into
-        // Skipped.
+        // Refused.
         var @lock = _readLock();
         if (@lock.IsLocked)
-            return outcome(HostUpdateState.Skipped, null, $"Updates are locked on this machine ({@lock.Reason}); {_running} runs on");
+            return outcome(HostUpdateState.Refused, null, $"Updates are locked on this machine ({@lock.Reason}); {_running} runs on");
 
         using var releaseResponse = await _client.GetAsync(_routePrefix + "/host", ct);
         // A 404 is answered as Failed without an exception, so it is never retried.
@@ -113,7 +113,7 @@ public sealed class HostUpdater
         learnt(version);
 
         if (version == _running)
-            return outcome(HostUpdateState.NotNeeded, version, $"Runs the released version {version} already");
+            return outcome(HostUpdateState.NothingToDo, version, $"Runs the released version {version} already");
 
         // Both paths are deleted in the finally block whatever happens. After the move, the
         // unpacked folder no longer exists, so that delete does nothing.
