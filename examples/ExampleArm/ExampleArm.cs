@@ -44,6 +44,11 @@ public class GreeterArm : MessageHandlerArmBase<MessageHandlerBaseConfig, Greeti
 
 	protected override async Task<RecipientArmStatus> HandleMessage(Greeting payload, List<LogMessage> log)
 	{
+		if (string.IsNullOrWhiteSpace(payload.Name))
+		{
+			ArmMonitorNotification.Send("Arm " + StaticConfig.ArmId + " got a greeting without a name", "greetings", 1);
+			return RecipientArmStatus.Poison;
+		}
 		Log.Information("Greeted by {Name}", payload.Name);
 		log.Add(new LogMessage { Severity = ActivitySeverity.Information, Message = "Answered " + payload.Name });
 		await SendMessageToOrk(new Reply("Hello, " + payload.Name), TopicType.Insert);

@@ -11,10 +11,11 @@ namespace Misadex.IntegrationHub.Tests;
 /// <summary>
 /// The Ork stand-in, started once for all tests on a free loopback port with the test data file.
 /// </summary>
-public sealed class OrkStandIn
+public sealed class OrkStandIn : IDisposable
 {
 	private static readonly Lazy<OrkStandIn> instance = new(() => new OrkStandIn());
 	private readonly HttpClient _client;
+	private readonly Process _process;
 
 	public static OrkStandIn Instance => instance.Value;
 
@@ -27,7 +28,8 @@ public sealed class OrkStandIn
 	public string BaseUrl { get; }
 	public string DataFile { get; }
 
-	private OrkStandIn()
+	/// <summary>A stand-in of its own, for a test that stops it.</summary>
+	public OrkStandIn()
 	{
 		// Short waits between the retries of every client made in the tests.
 		OrkApiClientRetryPolicy.Default = new OrkApiClientRetryPolicy(2, 0, 1);
@@ -36,7 +38,7 @@ public sealed class OrkStandIn
 			.Replace("$EXAMPLE", Path.Combine(Root, "examples", "ExampleArm", "bin", Configuration, "net10.0").Replace("\\", "/")));
 		var port = FreePort();
 		BaseUrl = $"http://127.0.0.1:{port}";
-		var process = Process.Start(new ProcessStartInfo("dotnet")
+		var process = _process = Process.Start(new ProcessStartInfo("dotnet")
 		{
 			ArgumentList = { Path.Combine(Root, "stubs", "Ork", "bin", Configuration, "net10.0", "Ork.dll"), "--data", DataFile, "--port", port.ToString() },
 			RedirectStandardOutput = true,
@@ -50,6 +52,8 @@ public sealed class OrkStandIn
 			catch (HttpRequestException) { return false; }
 		}, 30).GetAwaiter().GetResult();
 	}
+
+	public void Dispose() => _process.Kill(true);
 
 	public static int FreePort()
 	{
