@@ -43,7 +43,7 @@ public class PolyArmApiClient : HttpClient
         return await MonitorConnector.FetchSettings(this, "/polyarm/monitor", Serilog.Log.ForContext<PolyArmApiClient>());
     }
 
-    public async Task ListenForCommands(Action<GetArmCommand> callback, CancellationToken ct = default)
+    public async Task ListenForCommands(Func<GetArmCommand, Task> callback, CancellationToken ct = default)
     {
         var retryDelay = TimeSpan.FromSeconds(2);
             
@@ -71,7 +71,7 @@ public class PolyArmApiClient : HttpClient
                     {
                         try
                         {
-                            callback(item.Data);
+                            await callback(item.Data);
                         }
                         finally
                         {

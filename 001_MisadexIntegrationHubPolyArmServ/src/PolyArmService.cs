@@ -43,7 +43,7 @@ public class PolyArmService
             _ctxCommandListener = new CancellationTokenSource();
         
         _heartbeatTracker ??= new ArmServiceHeartbeatTracker(
-            HeartbeatType.PolyArm,
+            HeartbeatType.PolyArmService,
             _config.PoolId,
             _config.PoolId,
             _config.PoolApiKey,
@@ -159,17 +159,17 @@ public class PolyArmService
         {
             // All three steps pass assembliesOnly: true so the command listener keeps running.
             // This handler itself runs inside that listener.
-            case CommandType.Update: //update and restart
+            case CommandType.Restart: //update and restart
                 _log.Information("Checking for changes and restarting all arms.");
                 await this.StopAll(assembliesOnly: true);
                 await Initialize(assembliesOnly: true);
                 await StartAll(assembliesOnly: true);
                 break;
-            case CommandType.ReloadConfigs: //reload
+            case CommandType.Reload: //reload
                 _log.Information("Calling reload on all arms.");
                 await ReloadAll();
                 break;
-            case CommandType.GetStats: //report stats
+            case CommandType.ReportStats: //report stats
                 _log.Information("Report all arm stats.");
                 await ReportStats();
                 break;
@@ -180,9 +180,7 @@ public class PolyArmService
                 else
                     _selfUpdate.Begin(_heartbeatTracker);
                 break;
-            // Restart and LogTail get only the log entry and heartbeat above.
-            case CommandType.Restart:
-            case CommandType.LogTail:
+            // Other commands get only the log entry and heartbeat above.
             default:
                 break;
         }
@@ -195,7 +193,7 @@ public class PolyArmService
         await _heartbeatTracker.SendHeartbeat();
         // Each arm's failure is caught and logged, so one arm failing to start neither stops the
         // others nor fails the loop.
-        await Parallel.ForEachAsync(_services, async (service, _) =>
+        await Parallel.ForEachAsync(_services.Where(s => _hostedAs[s.Key].Enabled), async (service, _) =>
         {
             try
             {
@@ -289,7 +287,8 @@ public class PolyArmService
                 if (added.Contains(armId))
                 {
                     svc.MonitorConnection = _monitor.ForSystem(armId);
-                    await svc.Start(assembliesOnly: true);
+                    if (_hostedAs[armId].Enabled)
+                        await svc.Start(assembliesOnly: true);
                 }
                 else if (_hostedAs[armId].Enabled)
                 {

@@ -214,8 +214,8 @@ internal class Program
             exitCode = shell.RunAsync(
                 async () =>
                 {
-                    await service.Initialize(testOnly: false);
-                    await service.StartAll(testOnly: false);
+                    await service.Initialize(assembliesOnly: false);
+                    await service.StartAll(assembliesOnly: false);
                 },
                 () => service.Stop(),
                 () => service.ReloadAll(),
