@@ -63,13 +63,15 @@ public class TheArmService
 			await startReporting();
 
 		var program = await fetchProgram();
+		CancellationToken running;
 		lock (_lock)
 		{
 			_running = true;
 			if (_restart.IsCancellationRequested)
 				_restart = new CancellationTokenSource();
+			running = _restart.Token;
 		}
-		launch(program);
+		launch(program, running);
 
 		if (_heartbeat != null)
 		{
@@ -164,7 +166,8 @@ public class TheArmService
 		       ?? throw new InvalidOperationException($"Version {version} of arm {_config.ArmId} holds no program");
 	}
 
-	private void launch(string program)
+	/// <summary>Runs the program, unless the arm was stopped in the meantime.</summary>
+	private void launch(string program, CancellationToken running)
 	{
 		var info = new ProcessStartInfo("dotnet")
 		{
@@ -195,6 +198,8 @@ public class TheArmService
 		process.Exited += (_, _) => onExited(process);
 		lock (_lock)
 		{
+			if (running.IsCancellationRequested)
+				return;
 			process.Start();
 			_arm = process;
 		}
@@ -241,7 +246,7 @@ public class TheArmService
 				try
 				{
 					await Task.Delay(delay, restart);
-					launch(await fetchProgram());
+					launch(await fetchProgram(), restart);
 					return;
 				}
 				catch (OperationCanceledException) when (restart.IsCancellationRequested)
