@@ -2,7 +2,7 @@
 // (see README) from one JSON data file, read again whenever the file changes, keeps what it is sent in memory, and
 // has two calls of its own: POST /stub/command/{id} queues a command, GET /stub/received lists what it was sent.
 //
-// Start: dotnet run --project stubs/Ork -- --data stubs/Ork/ork-data.json --port 5080
+// Start, from the solution folder: dotnet stubs/Ork/bin/Debug/net10.0/Ork.dll --data stubs/Ork/ork-data.json --port 5080
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
