@@ -147,7 +147,7 @@ app.MapPost("/arm/heartbeat", async (HttpContext c) => data.Receive("heartbeats"
 app.MapPost("/polyarm/heartbeat", async (HttpContext c) => data.Receive("heartbeats", caller(c), await body(c.Request)));
 app.MapGet("/arm/monitor", (HttpContext c) => monitor(c));
 app.MapGet("/polyarm/monitor", (HttpContext c) => monitor(c));
-app.MapPost("/monitor/notifications", async (HttpContext c) => data.Receive("notifications", new Caller("monitor", c.Request.Headers["X-Client-Key"].ToString()), await body(c.Request)));
+app.MapPost("/monitor/notifications", async (HttpContext c) => data.Receive("notifications", new Caller(c.Request.Headers["X-Client-Key"].ToString()), await body(c.Request)));
 
 IResult monitor(HttpContext c)
 {
@@ -266,8 +266,8 @@ static byte[] unzip(Stream zip)
 	return content.ToArray();
 }
 
-/// <summary>Who called: an arm or a pool, by id.</summary>
-record Caller(string Kind, string Id);
+/// <summary>Who called: an arm or a pool, by id (the Monitor by its client key).</summary>
+record Caller(string Id);
 
 record StoredFile(byte[] Bytes, GetFileMetadataResponse Metadata);
 
@@ -311,12 +311,8 @@ class OrkData(string file)
 		var parts = apiKey.Split("||");
 		if (parts.Length != 2)
 			return null;
-		foreach (var kind in new[] { "arms", "pools" })
-		{
-			if (list(kind).Any(e => e["id"]?.GetValue<string>() == parts[0] && e["key"]?.GetValue<string>() == parts[1]))
-				return new Caller(kind == "arms" ? "arm" : "pool", parts[0]);
-		}
-		return null;
+		var known = list("arms").Concat(list("pools")).Any(e => e["id"]?.GetValue<string>() == parts[0] && e["key"]?.GetValue<string>() == parts[1]);
+		return known ? new Caller(parts[0]) : null;
 	}
 
 	public IEnumerable<string> ArmsListening(string topic) =>
