@@ -193,7 +193,7 @@ public class TheArmService
 		process.ErrorDataReceived += (_, e) =>
 		{
 			if (e.Data != null)
-				_armLog.Warning("{Line}", e.Data);
+				_armLog.Warning("{Line:l}", e.Data);
 		};
 		process.Exited += (_, _) => onExited(process);
 		lock (_lock)
@@ -216,7 +216,7 @@ public class TheArmService
 		if (ArmMonitorNotification.TryParse(line, out var notification))
 			_ = MonitorConnection.NotifyAsync(notification.Message, notification.Category, notification.Priority);
 		else
-			_armLog.Information("{Line}", line);
+			_armLog.Information("{Line:l}", line);
 	}
 
 	/// <summary>An arm that dies while it is to run is started again after SecondsBeforeRestartingFailedArm.</summary>

@@ -40,28 +40,55 @@ public class ArmServiceTests
 	/// package; custom command 1 reloads the arm, a command from the ork is carried out and acknowledged, heartbeats and
 	/// logs reach the ork and the log files, and SIGTERM stops it all.
 	/// </summary>
-	[Fact]
-	public async Task LauncherRunsTheHostWhichRunsTheArm()
+	/// <summary>The built service copied to a folder of its own, set up to run the given arm, with no state left.</summary>
+	private static string installService(string armId, string key)
 	{
-		var ork = OrkStandIn.Instance;
 		var install = Directory.CreateTempSubdirectory("armservice-").FullName;
 		var built = Path.Combine(OrkStandIn.Root, "003_MisadexIntegrationHubArmService", "bin", OrkStandIn.Configuration, "net10.0");
 		foreach (var file in Directory.GetFiles(built))
 			File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
 		File.WriteAllText(Path.Combine(install, "appsettings.json"), $$"""
-			{ "LogBaseDir": "{{Path.Combine(install, "logs")}}", "ArmId": "service-arm", "ApiKey": "k11",
-			  "OrchestratorApiBaseUrl": "{{ork.BaseUrl}}", "AssemblyExitTimeoutSeconds": 5, "SecondsBeforeRestarting": 1 }
+			{ "LogBaseDir": "{{Path.Combine(install, "logs")}}", "ArmId": "{{armId}}", "ApiKey": "{{key}}",
+			  "OrchestratorApiBaseUrl": "{{OrkStandIn.Instance.BaseUrl}}", "AssemblyExitTimeoutSeconds": 5, "SecondsBeforeRestarting": 1 }
 			""");
-		var state = HostFolders.For(product, "service-arm").StateDir;
+		var state = HostFolders.For(product, armId).StateDir;
 		if (Directory.Exists(state))
 			Directory.Delete(state, true);
+		return install;
+	}
+
+	/// <summary>The ids of the running processes whose command line holds the given text.</summary>
+	private static int[] processes(string commandLine)
+	{
+		bool holds(string folder)
+		{
+			try
+			{
+				return File.ReadAllText(Path.Combine(folder, "cmdline")).Contains(commandLine);
+			}
+			catch (IOException)
+			{
+				return false; // It has ended meanwhile.
+			}
+		}
+
+		return Directory.GetDirectories("/proc").Where(holds).Select(d => int.TryParse(Path.GetFileName(d), out var id) ? id : 0)
+			.Where(id => id > 0).ToArray();
+	}
+
+	[Fact]
+	public async Task LauncherRunsTheHostWhichRunsTheArm()
+	{
+		var ork = OrkStandIn.Instance;
+		var install = installService("service-arm", "k11");
+		var state = HostFolders.For(product, "service-arm").StateDir;
 
 		using var launcher = Process.Start(new ProcessStartInfo(Path.Combine(install, product), "--service") { RedirectStandardInput = true })!;
 		await OrkStandIn.Until(async () => (await ork.Received("heartbeats", "service-arm")).Any(b => b["message"]?.GetValue<string>() == "Arm started"), 30);
 		launcher.StandardInput.WriteLine("1");
 		var command = await ork.Command("service-arm", "ReportStats");
 		await OrkStandIn.Until(async () => (await ork.Received("logs", "service-arm")).Any(l => l["Message"]!.GetValue<string>().Contains("Greeted 0 times")), 30);
-		await OrkStandIn.Until(async () => (await ork.Received("logs", "service-arm")).Any(l => l["Message"]!.GetValue<string>().Contains("reloading")));
+		await OrkStandIn.Until(async () => (await ork.Received("logs", "service-arm")).Any(l => l["Message"]!.GetValue<string>() == "Arm service-arm reloading..."));
 		Assert.Contains(await ork.Received("acknowledgements", "service-arm"), a => a.GetValue<string>() == command);
 
 		Process.Start("kill", ["-TERM", launcher.Id.ToString()]).WaitForExit();
@@ -72,6 +99,28 @@ public class ArmServiceTests
 		Assert.True(beats[^1]["stopped"]!.GetValue<bool>());
 		Assert.True(File.Exists(Path.Combine(install, "logs", "log-arm-service-arm", "log-ArmService.txt")));
 		Assert.True(File.Exists(Path.Combine(state, "healthy")));
+	}
+
+	/// <summary>
+	/// J11, J17: a host that ends without stopping its arm (here killed) takes the arm along, and the new host the
+	/// launcher starts runs the one arm.
+	/// </summary>
+	[Fact]
+	public async Task HostThatEndsTakesItsArmAlong()
+	{
+		var install = installService("orphan-arm", "k15");
+		using var launcher = Process.Start(new ProcessStartInfo(Path.Combine(install, product), "--service") { RedirectStandardInput = true })!;
+		var arms = Array.Empty<int>();
+		await OrkStandIn.Until(() => Task.FromResult((arms = processes("--arm=orphan-arm")).Length == 1), 30);
+		var host = processes("--install-dir\0" + install).Single();
+
+		Process.Start("kill", ["-KILL", host.ToString()]).WaitForExit();
+		await OrkStandIn.Until(() => Task.FromResult(processes("--arm=orphan-arm").Any(arm => arm != arms[0])), 30);
+		Assert.Single(processes("--arm=orphan-arm"));
+
+		Process.Start("kill", ["-TERM", launcher.Id.ToString()]).WaitForExit();
+		Assert.True(launcher.WaitForExit(30000));
+		Assert.Empty(processes("--arm=orphan-arm"));
 	}
 
 	/// <summary>

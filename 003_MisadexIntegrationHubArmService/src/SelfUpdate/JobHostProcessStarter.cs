@@ -1,17 +1,20 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Serilog;
 
 namespace Misadex.IntegrationHub.ArmService.SelfUpdate;
 
 /// <summary>
-/// Starts the host as a process of its own, whose standard input the launcher writes to. Its output goes to the
-/// launcher's console. (A Windows job object would end the child with the launcher; here the launcher ends it itself.)
+/// Starts the host as the leader of a process group of its own (through <c>setsid</c>), whose standard input the
+/// launcher writes to. Its output goes to the launcher's console. As a Windows job object would, the group ends with
+/// the host: once the host has exited, or is killed, every process it started (its arms) is killed too.
 /// </summary>
 public sealed class JobHostProcessStarter(ILogger log) : IHostProcessStarter
 {
 	public IHostProcess Start(string exe, IReadOnlyList<string> arguments)
 	{
-		var info = new ProcessStartInfo(exe) { RedirectStandardInput = true, UseShellExecute = false };
+		var info = new ProcessStartInfo("setsid") { RedirectStandardInput = true, UseShellExecute = false };
+		info.ArgumentList.Add(exe);
 		foreach (var argument in arguments)
 			info.ArgumentList.Add(argument);
 		var process = Process.Start(info) ?? throw new InvalidOperationException("Could not start " + exe);
@@ -23,7 +26,11 @@ public sealed class JobHostProcessStarter(ILogger log) : IHostProcessStarter
 	{
 		public int Id => process.Id;
 
-		public Task<int> Exited { get; } = process.WaitForExitAsync().ContinueWith(_ => process.ExitCode);
+		public Task<int> Exited { get; } = process.WaitForExitAsync().ContinueWith(_ =>
+		{
+			kill(-process.Id, SigKill);
+			return process.ExitCode;
+		});
 
 		public bool TrySend(string line)
 		{
@@ -49,8 +56,14 @@ public sealed class JobHostProcessStarter(ILogger log) : IHostProcessStarter
 			{
 				// It has exited already.
 			}
+			kill(-process.Id, SigKill);
 		}
 
 		public void Dispose() => process.Dispose();
 	}
+
+	private const int SigKill = 9;
+
+	[DllImport("libc", SetLastError = true)]
+	private static extern int kill(int pid, int signal);
 }
