@@ -35,22 +35,10 @@ public class ArmServiceTests
 		HeartbeatInterval = null
 	};
 
-	/// <summary>
-	/// J11-J13, J15: the installed service started as its launcher runs its host, which runs the arm from the ork's
-	/// package; custom command 1 reloads the arm, a command from the ork is carried out and acknowledged, heartbeats and
-	/// logs reach the ork and the log files, and SIGTERM stops it all.
-	/// </summary>
-	/// <summary>The built service copied to a folder of its own, set up to run the given arm, with no state left.</summary>
+	/// <summary>The built service installed to run the given arm, with no state left.</summary>
 	private static string installService(string armId, string key)
 	{
-		var install = Directory.CreateTempSubdirectory("armservice-").FullName;
-		var built = Path.Combine(OrkStandIn.Root, "003_MisadexIntegrationHubArmService", "bin", OrkStandIn.Configuration, "net10.0");
-		foreach (var file in Directory.GetFiles(built))
-			File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
-		File.WriteAllText(Path.Combine(install, "appsettings.json"), $$"""
-			{ "LogBaseDir": "{{Path.Combine(install, "logs")}}", "ArmId": "{{armId}}", "ApiKey": "{{key}}",
-			  "OrchestratorApiBaseUrl": "{{OrkStandIn.Instance.BaseUrl}}", "AssemblyExitTimeoutSeconds": 5, "SecondsBeforeRestarting": 1 }
-			""");
+		var install = OrkStandIn.Install("003_MisadexIntegrationHubArmService", $"\"ArmId\": \"{armId}\", \"ApiKey\": \"{key}\"");
 		var state = HostFolders.For(product, armId).StateDir;
 		if (Directory.Exists(state))
 			Directory.Delete(state, true);
@@ -76,6 +64,11 @@ public class ArmServiceTests
 			.Where(id => id > 0).ToArray();
 	}
 
+	/// <summary>
+	/// J11-J13, J15: the installed service started as its launcher runs its host, which runs the arm from the ork's
+	/// package; custom command 1 reloads the arm, a command from the ork is carried out and acknowledged, heartbeats and
+	/// logs reach the ork and the log files, and SIGTERM stops it all.
+	/// </summary>
 	[Fact]
 	public async Task LauncherRunsTheHostWhichRunsTheArm()
 	{

@@ -55,6 +55,22 @@ public sealed class OrkStandIn : IDisposable
 
 	public void Dispose() => _process.Kill(true);
 
+	/// <summary>
+	/// The service built in the project folder, copied to a folder of its own, with the given settings beside the common
+	/// ones: its logs in that folder, this stand-in, short timeouts.
+	/// </summary>
+	public static string Install(string project, string settings)
+	{
+		var install = Directory.CreateTempSubdirectory("service-").FullName;
+		foreach (var file in Directory.GetFiles(Path.Combine(Root, project, "bin", Configuration, "net10.0")))
+			File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
+		File.WriteAllText(Path.Combine(install, "appsettings.json"), $$"""
+			{ "LogBaseDir": "{{Path.Combine(install, "logs")}}", {{settings}},
+			  "OrchestratorApiBaseUrl": "{{Instance.BaseUrl}}", "AssemblyExitTimeoutSeconds": 5, "SecondsBeforeRestarting": 1 }
+			""");
+		return install;
+	}
+
 	public static int FreePort()
 	{
 		var listener = new TcpListener(IPAddress.Loopback, 0);

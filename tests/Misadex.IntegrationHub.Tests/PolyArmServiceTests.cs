@@ -23,13 +23,7 @@ public class PolyArmServiceTests
 	public async Task LauncherRunsTheEnabledArmsOfThePool()
 	{
 		var ork = OrkStandIn.Instance;
-		var install = Directory.CreateTempSubdirectory("polyarm-").FullName;
-		foreach (var file in Directory.GetFiles(Path.Combine(OrkStandIn.Root, "001_MisadexIntegrationHubPolyArmServ", "bin", OrkStandIn.Configuration, "net10.0")))
-			File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
-		File.WriteAllText(Path.Combine(install, "appsettings.json"), $$"""
-			{ "LogBaseDir": "{{Path.Combine(install, "logs")}}", "PoolId": "service-pool", "PoolApiKey": "pk",
-			  "OrchestratorApiBaseUrl": "{{ork.BaseUrl}}", "AssemblyExitTimeoutSeconds": 5, "SecondsBeforeRestarting": 1 }
-			""");
+		var install = OrkStandIn.Install("001_MisadexIntegrationHubPolyArmServ", "\"PoolId\": \"service-pool\", \"PoolApiKey\": \"pk\"");
 
 		using var launcher = Process.Start(new ProcessStartInfo(Path.Combine(install, product), "--service") { RedirectStandardInput = true })!;
 		await OrkStandIn.Until(async () => await started("pool-1") && await started("pool-2"), 30);

@@ -46,18 +46,8 @@ public sealed class JobHostProcessStarter(ILogger log) : IHostProcessStarter
 			}
 		}
 
-		public void Kill()
-		{
-			try
-			{
-				process.Kill(true);
-			}
-			catch (InvalidOperationException)
-			{
-				// It has exited already.
-			}
-			kill(-process.Id, SigKill);
-		}
+		/// <summary>Kills the host's group: the host and its arms. A group that has ended already is left as it is.</summary>
+		public void Kill() => kill(-process.Id, SigKill);
 
 		public void Dispose() => process.Dispose();
 	}
