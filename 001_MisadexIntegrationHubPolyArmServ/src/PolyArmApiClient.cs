@@ -1,5 +1,6 @@
 using Misadex.IntegrationHub.ArmService;
 using Misadex.IntegrationHub.Models;
+using Misadex.IntegrationHub.Models.ExternalArms;
 using Serilog;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http.Json;
@@ -60,8 +61,7 @@ public class PolyArmApiClient : HttpClient
             {
                 await using var stream = await client.GetStreamAsync("/polyarm/command", ct);
                     
-                var parser = SseParser.Create(stream, (_, bytes) => 
-                    JsonSerializer.Deserialize<GetArmCommand>(bytes));
+                var parser = SseParser.Create(stream, (_, bytes) => CommandStream.Parse(bytes));
 
                 await foreach (var item in parser.EnumerateAsync(ct))
                 {

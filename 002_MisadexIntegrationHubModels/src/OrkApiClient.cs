@@ -254,7 +254,7 @@ public class OrkApiClient : HttpClient
 	/// <returns>The file as a stream (decompressed if useCompression is true)</returns>
 	public async Task<Stream> DownloadFile(string bucketName, string fileName, bool useCompression)
 	{
-		// Unlike the other file calls, bucket and file names are escaped here, so names with
+		// Bucket and file names are escaped, as in the other calls that name a file, so names with
 		// slashes or spaces stay one segment.
 		string path = $"files/{Uri.EscapeDataString(bucketName)}/stream/{Uri.EscapeDataString(fileName)}";
 		var response = await _retry.Request(async (token) => {
@@ -284,7 +284,7 @@ public class OrkApiClient : HttpClient
 	/// </summary>
 	public async Task<GetFileMetadataResponse?> GetFileInfo(string bucketName, string fileName)
 	{
-		var response = await _retry.Request(async (token) => await GetAsync($"/files/{bucketName}/metadata/{fileName}", token), $"/files/{bucketName}/metadata/{fileName}");
+		var response = await _retry.Request(async (token) => await GetAsync($"/files/{Uri.EscapeDataString(bucketName)}/metadata/{Uri.EscapeDataString(fileName)}", token), $"/files/{bucketName}/metadata/{fileName}");
 		// 404 is an answer, not a failure: the file does not exist.
 		if (response.StatusCode == HttpStatusCode.NotFound) {
 			return null;
@@ -312,7 +312,7 @@ public class OrkApiClient : HttpClient
 	/// </summary>
 	public async Task DeleteFile(string bucketName, string fileName)
 	{
-		var response = await _retry.Request(async (token) => await DeleteAsync($"/files/{bucketName}/delete/{fileName}", token), $"/files/{bucketName}/delete/{fileName}");
+		var response = await _retry.Request(async (token) => await DeleteAsync($"/files/{Uri.EscapeDataString(bucketName)}/delete/{Uri.EscapeDataString(fileName)}", token), $"/files/{bucketName}/delete/{fileName}");
 		_ = await ensureSuccess(response, $"/files/{bucketName}/delete/{fileName}");
 	}
 

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.ServerSentEvents;
-using System.Text.Json;
 using Misadex.IntegrationHub.ArmService.SelfUpdate;
 using Misadex.IntegrationHub.Models;
 using Misadex.IntegrationHub.Models.ArmImplementation;
@@ -317,7 +316,7 @@ public class TheArmService
 			{
 				await using var stream = await CommandStream.OpenAsync(client, "/arm/command", ct);
 				retryDelay = CommandStream.FirstRetryDelay;
-				await foreach (var item in SseParser.Create(stream, (_, bytes) => JsonSerializer.Deserialize<GetArmCommand>(bytes)).EnumerateAsync(ct))
+				await foreach (var item in SseParser.Create(stream, (_, bytes) => CommandStream.Parse(bytes)).EnumerateAsync(ct))
 				{
 					if (item.Data is not { } command || !_handled.Add(command.Id))
 						continue;

@@ -1,4 +1,5 @@
 using Misadex.IntegrationHub.Models;
+using Misadex.IntegrationHub.Models.ArmImplementation;
 
 namespace Misadex.IntegrationHub.Tests;
 
@@ -33,12 +34,16 @@ public class ArmBaseTests
 		Assert.Contains(await ork.Received("heartbeats", "refused-arm"), b => b["message"]!.GetValue<string>() == "Configuration refused: no target");
 	}
 
-	/// <summary>J3: DoWork runs on the schedule of the configuration, every minute here.</summary>
+	/// <summary>J3: DoWork runs on the schedule of the configuration, every minute here once the arm is reloaded with it.</summary>
 	[Fact]
 	public async Task CrontabArmWorksOnItsSchedule()
 	{
 		var arm = new CountingCronArm();
 		await arm.Start(Arms.Config("cron-arm", "k4"));
+		OrkStandIn.Change(data => data["arms"]!.AsArray().Single(a => a!["id"]!.GetValue<string>() == "cron-arm")!["config"]!["crontabExpressions"] = "* * * * *");
+		using var client = new OrkApiClient("cron-arm", "k4", OrkStandIn.Instance.BaseUrl, CancellationToken.None);
+		await OrkStandIn.Until(async () => (await client.GetConfig<CrontabArmBaseConfig>()).CrontabExpressions == "* * * * *");
+		await arm.Reload();
 		await OrkStandIn.Until(() => Task.FromResult(arm.Runs >= 1), 75);
 		await arm.Stop();
 	}
@@ -67,5 +72,30 @@ public class ArmBaseTests
 		var beats = await ork.Received("heartbeats", "handler-arm");
 		Assert.Equal(1, beats[^1]["messagesProcessed"]!.GetValue<long>());
 		Assert.Equal(2, beats[^1]["poisonMessages"]!.GetValue<long>());
+	}
+
+	/// <summary>
+	/// J4: reloaded while a handler runs past the stop's wait, the arm goes on with one polling loop, the new one.
+	/// </summary>
+	[Fact]
+	public async Task MessageHandlerReloadedDuringALongHandlerPollsWithOneLoop()
+	{
+		var ork = OrkStandIn.Instance;
+		var arm = new SlowPingArm();
+		await arm.Start(Arms.Config("slow-arm", "k16"));
+		var held = await ork.Post("slow-arm", "k16", "slow", "Ping", new Ping("hold", false));
+		await OrkStandIn.Until(() => Task.FromResult(arm.Handling == 1));
+		// The stop gives up waiting for the handler after about 32 seconds, and the arm starts again.
+		await arm.Reload();
+		arm.Release.SetResult();
+		await OrkStandIn.Until(async () => (await ork.Statuses("slow-arm")).ContainsKey(held.ToString()));
+		// Time for the loop from before the reload to see that it was stopped.
+		await Task.Delay(2000);
+		await ork.Post("slow-arm", "k16", "slow", "Ping", new Ping("one", false));
+		await ork.Post("slow-arm", "k16", "slow", "Ping", new Ping("two", false));
+		await OrkStandIn.Until(() => Task.FromResult(arm.Handled == 3));
+		await arm.Stop();
+
+		Assert.Equal(1, arm.MostAtOnce);
 	}
 }

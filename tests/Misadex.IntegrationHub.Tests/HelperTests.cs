@@ -98,6 +98,9 @@ public class HelperTests
 	[InlineData("30 8 * * *; 0 6 * * *", "2026-12-11 07:00", "2026-12-11 08:30")]
 	// Lists, and never the same minute again.
 	[InlineData("5,10 * * * *", "2026-12-11 07:05", "2026-12-11 07:10")]
+	// A range with a step counts from the range's start; a step in the months counts from January.
+	[InlineData("5-59/20 * * * *", "2026-12-11 07:06", "2026-12-11 07:25")]
+	[InlineData("0 0 1 */2 *", "2026-12-11 10:00", "2027-01-01 00:00")]
 	public void CronFindsTheNextRun(string expressions, string from, string next)
 	{
 		Assert.Equal(DateTime.Parse(next), new CronScheduler().CalculateNextRunFromSpecificTime(expressions, DateTime.Parse(from)));

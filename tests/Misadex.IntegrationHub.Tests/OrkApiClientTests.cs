@@ -40,6 +40,11 @@ public class OrkApiClientTests
 		Assert.Equal(2, (await client.GetFiles("bucket")).Count);
 		await client.DeleteFile("bucket", "plain.txt");
 		Assert.Null(await client.GetFileInfo("bucket", "plain.txt"));
+		// A hash or a question mark in a name is part of the name.
+		await client.UploadFile("bucket", "odd #1?.txt", "text/plain", new MemoryStream("odd"u8.ToArray()), false);
+		Assert.NotNull(await client.GetFileInfo("bucket", "odd #1?.txt"));
+		await client.DeleteFile("bucket", "odd #1?.txt");
+		Assert.Null(await client.GetFileInfo("bucket", "odd #1?.txt"));
 		Assert.Empty(await client.GetFiles("no-bucket"));
 	}
 

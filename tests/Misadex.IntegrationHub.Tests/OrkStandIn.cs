@@ -80,6 +80,16 @@ public sealed class OrkStandIn : IDisposable
 		return port;
 	}
 
+	/// <summary>Changes the arms and pools in the stand-in's data file, which it reads again.</summary>
+	public static void Change(Action<JsonObject> edit)
+	{
+		var file = Instance.DataFile;
+		var data = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
+		edit(data);
+		File.WriteAllText(file + ".new", data.ToJsonString());
+		File.Move(file + ".new", file, true);
+	}
+
 	/// <summary>What the stand-in was sent of one kind by one caller, the bodies in order.</summary>
 	public async Task<List<JsonNode>> Received(string kind, string from)
 	{

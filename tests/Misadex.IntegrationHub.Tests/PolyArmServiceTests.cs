@@ -41,16 +41,6 @@ public class PolyArmServiceTests
 		Assert.DoesNotContain("pool-3", logged);
 	}
 
-	/// <summary>Changes the pool and its arms in the stand-in's data file, which it reads again.</summary>
-	private static void change(Action<JsonObject> edit)
-	{
-		var file = OrkStandIn.Instance.DataFile;
-		var data = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
-		edit(data);
-		File.WriteAllText(file + ".new", data.ToJsonString());
-		File.Move(file + ".new", file, true);
-	}
-
 	/// <summary>
 	/// J19: Reload releases an arm removed from the pool, starts again one with a new API key or a changed enabled flag,
 	/// starts a new one, and is handled and acknowledged once; Restart stops the arms and starts them again.
@@ -69,7 +59,7 @@ public class PolyArmServiceTests
 		await pool.StartAll(assembliesOnly: false);
 		await OrkStandIn.Until(async () => await started("rec-1") && await started("rec-2"));
 
-		change(data =>
+		OrkStandIn.Change(data =>
 		{
 			data["pools"]!.AsArray().Single(p => p!["id"]!.GetValue<string>() == "reconcile-pool")!["arms"] = JsonNode.Parse(
 				"""[ { "id": "rec-2", "enabled": true }, { "id": "rec-3", "enabled": true }, { "id": "rec-4", "enabled": true } ]""");
@@ -96,5 +86,6 @@ public class PolyArmServiceTests
 		var poolBeats = await ork.Received("heartbeats", "reconcile-pool");
 		Assert.Contains(poolBeats, b => reloads(b) == 1);
 		Assert.All(poolBeats, b => Assert.InRange(reloads(b), 0, 1));
+
 	}
 }

@@ -64,6 +64,32 @@ public class PingArm : MessageHandlerArmBase<MessageHandlerBaseConfig, Ping, Pon
 	public override ArmStaticConfiguration GetDebugConfiguration() => throw new NotSupportedException();
 }
 
+/// <summary>Holds a ping "hold" until released, takes two seconds over any other, and counts how many it handles at once.</summary>
+public class SlowPingArm : MessageHandlerArmBase<MessageHandlerBaseConfig, Ping>
+{
+	public readonly TaskCompletionSource Release = new();
+	public int Handling, MostAtOnce, Handled;
+
+	protected override string PayloadType => "Ping";
+	protected override string EntityName => "ping";
+	protected override TimeSpan? DefaultRetryInterval => null;
+
+	protected override async Task<RecipientArmStatus> HandleMessage(Ping payload, List<LogMessage> log)
+	{
+		lock (Release)
+			MostAtOnce = Math.Max(MostAtOnce, ++Handling);
+		await (payload.Text == "hold" ? Release.Task : Task.Delay(2000));
+		lock (Release)
+		{
+			Handling--;
+			Handled++;
+		}
+		return RecipientArmStatus.Success;
+	}
+
+	public override ArmStaticConfiguration GetDebugConfiguration() => throw new NotSupportedException();
+}
+
 /// <summary>An arm that only counts its starts and can fail on demand.</summary>
 public class CountingArm : IArm
 {

@@ -97,12 +97,13 @@ public class CronScheduler
         var cDay = (int)dt.DayOfWeek; //crontab weekday staring from sunday (0)
         return checkPart(crontabParts[0], dt.Minute)
                && checkPart(crontabParts[1], dt.Hour)
-               && checkPart(crontabParts[2], dt.Day)
-               && checkPart(crontabParts[3], dt.Month)
+               && checkPart(crontabParts[2], dt.Day, first: 1)
+               && checkPart(crontabParts[3], dt.Month, first: 1)
                && checkPart(crontabParts[4], cDay, true);
     }
 
-    private bool checkPart(string part, int value, bool isDayOfWeek = false)
+    /// <param name="first">The field's first value, from which a step counts.</param>
+    private bool checkPart(string part, int value, bool isDayOfWeek = false, int first = 0)
     {
         if (part == "*")
             return true;
@@ -120,20 +121,23 @@ public class CronScheduler
             return syntaxMatch(part, value);
         }
 
-        return syntaxMatch(part, value);
+        return syntaxMatch(part, value, first);
     }
 
-    private bool syntaxMatch(string part, int value)
+    private bool syntaxMatch(string part, int value, int first = 0)
     {
         if (part.Contains(','))
-            return part.Split(',').Any(p => syntaxMatch(p, value));
+            return part.Split(',').Any(p => syntaxMatch(p, value, first));
         if (part.StartsWith("*/"))
-            return value % int.Parse(part[2..]) == 0;
-        // Ranges are inclusive at both ends, e.g. "9-17" matches hours 9 through 17.
+            return (value - first) % int.Parse(part[2..]) == 0;
+        // Ranges are inclusive at both ends, e.g. "9-17" matches hours 9 through 17; a step counts
+        // from the range's start, e.g. "9-17/4" matches hours 9, 13 and 17.
         if (part.Contains('-'))
         {
-            var range = part.Split('-');
-            return value >= int.Parse(range[0]) && value <= int.Parse(range[1]);
+            var step = part.Split('/');
+            var range = step[0].Split('-');
+            var from = int.Parse(range[0]);
+            return value >= from && value <= int.Parse(range[1]) && (step.Length == 1 || (value - from) % int.Parse(step[1]) == 0);
         }
 
         // An unparseable single value simply never matches instead of throwing.

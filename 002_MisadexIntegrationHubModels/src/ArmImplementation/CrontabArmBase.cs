@@ -19,7 +19,7 @@ public abstract class CrontabArmBase<TConfig>: IArm where TConfig : CrontabArmBa
     private CancellationTokenSource _ctx = new();
     private CancellationTokenSource _timerCts = new();
     private BackgroundWorker _worker = new();
-    private readonly CronScheduler _cronScheduler = new();
+    private CronScheduler _cronScheduler = new();
 
     /// <summary>
     /// The heartbeat tracker reporting the ARM state to the ORK
@@ -152,6 +152,8 @@ public abstract class CrontabArmBase<TConfig>: IArm where TConfig : CrontabArmBa
             _timerCts = new CancellationTokenSource();
         
         _worker = new BackgroundWorker();
+        // A new schedule, so the worker reckons the next run from the configuration fetched below.
+        _cronScheduler = new CronScheduler();
 
         ApiClient = config.CreateApiClient(_ctx.Token);
         // If fetching the config throws, Start fails before the heartbeat tracker or the worker

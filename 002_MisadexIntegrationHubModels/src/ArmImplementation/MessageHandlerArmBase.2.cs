@@ -53,11 +53,21 @@ public abstract class MessageHandlerArmBase<TConfig> : IArm
         HeartbeatTracker = config.CreateHeartbeatTracker(_ctx.Token);
 
         _worker.WorkerSupportsCancellation = true;
-        _worker.DoWork += (_, _) =>
+        _worker.DoWork += (sender, args) =>
         {
             // BackgroundWorker runs a synchronous handler, so the async loop is blocked on here;
-            // an exception surfaces as args.Error in RunWorkerCompleted.
-            this.worker().GetAwaiter().GetResult();
+            // an exception surfaces as args.Error in RunWorkerCompleted, unless a stop was asked
+            // for, which marks it cancelled. The loop is handed its own worker, since a later
+            // Start replaces _worker.
+            var self = (BackgroundWorker)sender!;
+            try
+            {
+                this.worker(self).GetAwaiter().GetResult();
+            }
+            catch (Exception) when (self.CancellationPending)
+            {
+                args.Cancel = true;
+            }
         };
         _worker.RunWorkerCompleted += (_, args) =>
         {
@@ -177,9 +187,9 @@ public abstract class MessageHandlerArmBase<TConfig> : IArm
         UnhandledException?.Invoke(this, args);
     }
     
-    private async Task worker()
+    private async Task worker(BackgroundWorker self)
     {
-        while (!_worker.CancellationPending)
+        while (!self.CancellationPending)
         {
             // Reset once per polling round; every message in the batch overwrites it, whether it
             // succeeds or throws.
@@ -222,7 +232,7 @@ public abstract class MessageHandlerArmBase<TConfig> : IArm
                 msg = await ApiClient.GetNextMessage();
             }
 
-            sleep();
+            sleep(self);
         }
     }
 
@@ -242,7 +252,7 @@ public abstract class MessageHandlerArmBase<TConfig> : IArm
         return RecipientArmStatus.Poison;
     }
 
-    private void sleep()
+    private void sleep(BackgroundWorker self)
     {
         // Sleeps in one-second steps so that a stop request is noticed within about a second.
         int count = Config.EffectivePollingIntervalSeconds;
@@ -250,7 +260,7 @@ public abstract class MessageHandlerArmBase<TConfig> : IArm
         while (run++ < count)
         {
             Thread.Sleep(1000);
-            if (_worker.CancellationPending)
+            if (self.CancellationPending)
             {
                 return;
             }

@@ -1,7 +1,10 @@
+using System.Text.Json;
+
 namespace Misadex.IntegrationHub.Models.ExternalArms;
 
 /// <summary>
-/// Opens the ork's stream of server-sent commands, and says how long to wait before opening it again.
+/// Opens the ork's stream of server-sent commands, reads the command of each event, and says how long to wait before
+/// opening it again.
 /// </summary>
 /// <remarks>
 /// The ork keeps the stream alive with comment lines. A stream that stays silent for longer than
@@ -46,6 +49,19 @@ public static class CommandStream
 		{
 			response.Dispose();
 			throw;
+		}
+	}
+
+	/// <summary>The command an event carries, or null when its data is not a command, so that the event is skipped.</summary>
+	public static GetArmCommand? Parse(ReadOnlySpan<byte> data)
+	{
+		try
+		{
+			return JsonSerializer.Deserialize<GetArmCommand>(data);
+		}
+		catch (JsonException)
+		{
+			return null;
 		}
 	}
 

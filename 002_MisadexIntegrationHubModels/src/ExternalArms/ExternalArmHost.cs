@@ -253,7 +253,7 @@ namespace Misadex.IntegrationHub.Models.ExternalArms
                     retryDelay = CommandStream.FirstRetryDelay;
 
                     await foreach (var item in System.Net.ServerSentEvents.SseParser.Create<GetArmCommand>(stream,
-                        (_, bytes) => System.Text.Json.JsonSerializer.Deserialize<GetArmCommand>(bytes)).EnumerateAsync(ct))
+                        (_, bytes) => CommandStream.Parse(bytes)).EnumerateAsync(ct))
                     {
                         // An event without a parseable command is skipped and not acknowledged.
                         if (item.Data is not { } command)
