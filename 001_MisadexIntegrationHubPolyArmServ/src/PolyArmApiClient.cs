@@ -91,7 +91,8 @@ public class PolyArmApiClient : HttpClient
             catch (Exception e)
             {
                 Log.Warning("Stream interrupted: " + e.Message);
-                await Task.Delay(retryDelay, ct);
+                // A stop during the wait ends the loop instead of throwing out of the listener.
+                await Task.Delay(retryDelay, ct).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
         }
     }

@@ -38,12 +38,14 @@ public class PolyArmService
     {
         // Token sources cancelled by an earlier Stop are replaced so a restart can run again.
         if (_ctxHeartbeatTracker.IsCancellationRequested)
+        {
             _ctxHeartbeatTracker = new CancellationTokenSource();
+            _heartbeatTracker = null;
+        }
         if (_ctxCommandListener.IsCancellationRequested)
             _ctxCommandListener = new CancellationTokenSource();
         
-        // The tracker is created once and keeps the token it got then, so a token source replaced
-        // later does not reach it.
+        // The tracker keeps the token it was made with, so it is made again with a replaced token source.
         _heartbeatTracker ??= new ArmServiceHeartbeatTracker(HeartbeatType.ArmService, 
             _config.PoolId, _config.PoolId, _config.PoolApiKey, 
             _config.OrchestratorApiBaseUrl, _ctxHeartbeatTracker.Token, _config.HeartbeatInterval);

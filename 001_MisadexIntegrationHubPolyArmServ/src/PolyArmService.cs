@@ -37,8 +37,12 @@ public class PolyArmService
     
     public async Task Initialize(bool assembliesOnly)
     {
+        // A tracker made with a cancelled token sends nothing, so a new one is made with the new token.
         if(_ctxHeartbeatTracker.IsCancellationRequested)
+        {
             _ctxHeartbeatTracker = new CancellationTokenSource();
+            _heartbeatTracker = null;
+        }
         if(_ctxCommandListener.IsCancellationRequested)
             _ctxCommandListener = new CancellationTokenSource();
         

@@ -87,5 +87,21 @@ public class PolyArmServiceTests
 		Assert.Contains(poolBeats, b => reloads(b) == 1);
 		Assert.All(poolBeats, b => Assert.InRange(reloads(b), 0, 1));
 
+		// Initialized again after the stop, the pool beats again.
+		await pool.Initialize(assembliesOnly: false);
+		Assert.False((await ork.Received("heartbeats", "reconcile-pool"))[^1]["stopped"]!.GetValue<bool>());
+	}
+
+	/// <summary>J19: a stop while the command listener waits to listen again, after the stream failed, ends it quietly.</summary>
+	[Fact]
+	public async Task CommandListenerStoppedWhileWaitingToListenAgainEnds()
+	{
+		using var stop = new CancellationTokenSource();
+		using var client = new PolyArmApiClient("reconcile-pool", "not-the-key", OrkStandIn.Instance.BaseUrl);
+		var listening = client.ListenForCommands(_ => Task.CompletedTask, stop.Token);
+		// Refused at once, the listener waits two seconds before it listens again.
+		await Task.Delay(1000);
+		await stop.CancelAsync();
+		await listening;
 	}
 }
