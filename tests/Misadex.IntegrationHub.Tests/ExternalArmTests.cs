@@ -59,12 +59,13 @@ public class ExternalArmTests
 	public async Task SilentCommandStreamTimesOutAndTheBackOffGrowsToItsCap()
 	{
 		var silence = CommandStream.SilenceTimeout;
+		using var client = new HttpClient { BaseAddress = new Uri(OrkStandIn.Instance.BaseUrl) };
+		client.DefaultRequestHeaders.Add("X-API-Key", "log-arm||k10");
+		await using var stream = await CommandStream.OpenAsync(client, "/arm/command", CancellationToken.None);
+		// Shortened once the stream is open, as each read takes the timeout anew.
 		CommandStream.SilenceTimeout = TimeSpan.FromMilliseconds(300);
 		try
 		{
-			using var client = new HttpClient { BaseAddress = new Uri(OrkStandIn.Instance.BaseUrl) };
-			client.DefaultRequestHeaders.Add("X-API-Key", "log-arm||k10");
-			await using var stream = await CommandStream.OpenAsync(client, "/arm/command", CancellationToken.None);
 			await Assert.ThrowsAsync<TimeoutException>(() => stream.ReadAsync(new byte[16]).AsTask());
 		}
 		finally
