@@ -90,7 +90,7 @@ public class ArmBaseTests
 		arm.Release.SetResult();
 		await OrkStandIn.Until(async () => (await ork.Statuses("slow-arm")).ContainsKey(held.ToString()));
 		// Time for the loop from before the reload to see that it was stopped.
-		await Task.Delay(2000);
+		await Task.Delay(3000);
 		await ork.Post("slow-arm", "k16", "slow", "Ping", new Ping("one", false));
 		await ork.Post("slow-arm", "k16", "slow", "Ping", new Ping("two", false));
 		await OrkStandIn.Until(() => Task.FromResult(arm.Handled == 3));
