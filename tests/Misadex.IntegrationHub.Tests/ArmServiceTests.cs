@@ -38,7 +38,7 @@ public class ArmServiceTests
 	/// <summary>The built service installed to run the given arm, with no state left.</summary>
 	private static string installService(string armId, string key)
 	{
-		var install = OrkStandIn.Install("003_MisadexIntegrationHubArmService", $"\"ArmId\": \"{armId}\", \"ApiKey\": \"{key}\"");
+		var install = OrkStandIn.Install("Misadex.IntegrationHub.ArmService", $"\"ArmId\": \"{armId}\", \"ApiKey\": \"{key}\"");
 		var state = HostFolders.For(product, armId).StateDir;
 		if (Directory.Exists(state))
 			Directory.Delete(state, true);

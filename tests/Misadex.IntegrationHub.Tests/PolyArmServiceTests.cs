@@ -23,7 +23,7 @@ public class PolyArmServiceTests
 	public async Task LauncherRunsTheEnabledArmsOfThePool()
 	{
 		var ork = OrkStandIn.Instance;
-		var install = OrkStandIn.Install("001_MisadexIntegrationHubPolyArmServ", "\"PoolId\": \"service-pool\", \"PoolApiKey\": \"pk\"");
+		var install = OrkStandIn.Install("Misadex.IntegrationHub.PolyArmService", "\"PoolId\": \"service-pool\", \"PoolApiKey\": \"pk\"");
 
 		using var launcher = Process.Start(new ProcessStartInfo(Path.Combine(install, product), "--service") { RedirectStandardInput = true })!;
 		await OrkStandIn.Until(async () => await started("pool-1") && await started("pool-2"), 30);
