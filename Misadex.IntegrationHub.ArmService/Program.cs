@@ -4,7 +4,6 @@ using Microsoft.Extensions.Configuration;
 using Serilog;
 using Serilog.Events;
 using Topshelf;
-using TopshelfRunner = Topshelf.HostFactory;
 using Topshelf.Logging;
 using System.Diagnostics;
 using System.Reflection;
@@ -107,7 +106,7 @@ class Program
         // The switch callback sets this during ApplyCommandLine, before ConstructUsing reads it.
         var dumpEnv = false;
 
-        var runner = TopshelfRunner.Run(x =>
+        var runner = HostFactory.Run(x =>
         {
             // No-op handlers make Topshelf's parser accept switches that were already read above.
             x.AddCommandLineSwitch("verbose", f => { });

@@ -14,8 +14,6 @@ using Serilog;
 using Topshelf;
 using Topshelf.Runtime;
 
-using SystemHttp = System.Net.Http;
-
 namespace Misadex.IntegrationHub.PolyArmService;
 
 internal class Program
@@ -28,10 +26,10 @@ internal class Program
         string? localDir = Path.GetDirectoryName(exePath);
 
         // The launcher (current exe) parses Topshelf's passThroughArgs on
-        // restarts: --dir for config discovery, --verbose for log format.
+        // restarts: --install-dir for config discovery, --verbose for log format.
         // Null in the bootstrap run.
         HostArguments? hostArgs = HostArguments.TryParse(args);
-        // The host child takes its directory from --dir, and the launcher uses the exe's own
+        // The host child takes its directory from --install-dir, and the launcher uses the exe's own
         // directory. appsettings.json must exist there, or Build throws.
         string baseDir = hostArgs?.InstallDir ?? localDir!;
 
@@ -63,18 +61,18 @@ internal class Program
         {
             Console.WriteLine("Logging to local console, files and http. Level set to Information");
 
-            SystemHttp.HttpClient httpClient = new();
+            HttpClient httpClient = new();
             // The key header carries the pool id and pool key joined by "||".
             httpClient.DefaultRequestHeaders.Add("X-API-Key", config.PoolId + "||" + config.PoolApiKey);
 
-            string splunkIngestUrl = new Uri(new Uri(config.OrchestratorApiBaseUrl), "logs/log").ToString();
+            string logUrl = new Uri(new Uri(config.OrchestratorApiBaseUrl), "logs/log").ToString();
 
             loggerConfig = loggerConfig
                 .MinimumLevel.Information()
                 .Enrich.FromLogContext()
                 .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] [{SourceContext}] {Message:lj}{NewLine}{Exception}")
                 .WriteTo.Http(
-                    requestUri: splunkIngestUrl,
+                    requestUri: logUrl,
                     queueLimitBytes: 10 * 1024 * 1024,
                     logEventsInBatchLimit: 100,
                     period: TimeSpan.FromSeconds(2),
@@ -197,7 +195,7 @@ internal class Program
         // folders and a null updater.
         HostFolders? folders = hostArgs.StateDir == null ? null : new HostFolders(hostArgs.StateDir);
         HostShell shell = new();
-        using SystemHttp.HttpClient http = HostSelfUpdate.CreateClient(config.OrchestratorApiBaseUrl,
+        using HttpClient http = HostSelfUpdate.CreateClient(config.OrchestratorApiBaseUrl,
             config.PoolId, config.PoolApiKey);
 
         HostUpdater? updater = folders is null
