@@ -129,8 +129,7 @@ namespace Misadex.IntegrationHub.ArmService
 
             // Topshelf returns an enum; this converts it to its underlying integer for the process
             // exit code.
-            var exitCode = (int)Convert.ChangeType(code, code.GetTypeCode());
-            Environment.ExitCode = exitCode;
+            Environment.ExitCode = (int)code;
         }
     }
 }

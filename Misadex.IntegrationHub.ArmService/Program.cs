@@ -151,7 +151,7 @@ class Program
         });
 
         // TopshelfExitCode is an enum, and this converts it to its underlying integer.
-        Environment.ExitCode = (int)Convert.ChangeType(runner, runner.GetTypeCode());
+        Environment.ExitCode = (int)runner;
     }
 
     private static void RunHost(ArmConfiguration config, HostArguments hostArgs, Serilog.ILogger logger)

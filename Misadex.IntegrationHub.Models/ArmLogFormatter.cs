@@ -56,9 +56,8 @@ public class ArmLogFormatter:ITextFormatter
            Severity = mapSeverity(logEvent.Level)
         };
 
-        LogEventPropertyValue propertyValue;
         // Missing SourceContext gives an empty string; quotes are trimmed, whitespace kept.
-        message.SourceContext = logEvent.Properties.TryGetValue("SourceContext", out propertyValue) ? propertyValue.ToString().Trim('"') : ( string.Empty);
+        message.SourceContext = logEvent.Properties.TryGetValue("SourceContext", out var propertyValue) ? propertyValue.ToString().Trim('"') : string.Empty;
 
 
         var exception = logEvent.Exception;

@@ -157,8 +157,7 @@ public class OrkApiClient : HttpClient
 
 		if (response.StatusCode == HttpStatusCode.OK)
 		{
-			GetNextMessageResponse? request = await response.Content.ReadFromJsonAsync<GetNextMessageResponse>(_ct);
-			return request;
+			return await response.Content.ReadFromJsonAsync<GetNextMessageResponse>(_ct);
 		}
 
 		// Any other status is logged and treated as "no message", so polling callers never see an
@@ -325,8 +324,7 @@ public class OrkApiClient : HttpClient
 			return response;
 		}
 		string content = await readBody(response);
-		var (status, reason) = (response.StatusCode, response.StatusCode);
-		throw new HttpRequestException($"Ork call '{requestUri}' failed with {(int)status} {reason}: {content}", null, response.StatusCode);
+		throw new HttpRequestException($"Ork call '{requestUri}' failed with {(int)response.StatusCode} {response.StatusCode}: {content}", null, response.StatusCode);
 	}
 
 	/// <summary>

@@ -112,6 +112,6 @@ internal class Program
         });
 
         // Exit with code - this will be passed on to the OS. Other programs and batch files can see this
-        Environment.ExitCode = (int)Convert.ChangeType(exitCode, exitCode.GetTypeCode());
+        Environment.ExitCode = (int)exitCode;
     }
 }

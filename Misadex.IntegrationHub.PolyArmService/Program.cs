@@ -38,8 +38,7 @@ internal class Program
             .AddJsonFile("appsettings.json", optional: false)
             .Build();
 
-        PolyArmConfiguration config;
-        config = new(configurationRoot);
+        PolyArmConfiguration config = new(configurationRoot);
 
         string logPath = Path.Combine(config.LogBaseDir, $"log-arm-{config.PoolId}");
         Console.WriteLine("Log path: " + logPath);
@@ -173,7 +172,7 @@ internal class Program
             x.SetServiceName("Misadex.IntegrationHub.PolyArm." + config.PoolId);
         });
 
-        Environment.ExitCode = (int)Convert.ChangeType(rc, rc.GetTypeCode());
+        Environment.ExitCode = rc;
     }
 
     /// <summary>

@@ -61,7 +61,7 @@ namespace Misadex.IntegrationHub.Models.ArmImplementation
                 // this entry point has no restart loop.
                 arm.UnhandledException += (_, eventArgs) =>
                 {
-                    Console.Error.WriteLine((Exception)eventArgs.ExceptionObject);
+                    Console.Error.WriteLine(eventArgs.ExceptionObject);
                     if (eventArgs.IsTerminating)
                     {
                         Log.CloseAndFlush();
