@@ -46,7 +46,7 @@ public class PolyArmApiClient : HttpClient
 
     public async Task ListenForCommands(Func<GetArmCommand, Task> callback, CancellationToken ct = default)
     {
-        var retryDelay = TimeSpan.FromSeconds(2);
+        var retryDelay = CommandStream.FirstRetryDelay;
             
         // A separate client with no timeout keeps the event stream open; the default 100-second
         // HttpClient timeout would cut it off.
@@ -83,7 +83,7 @@ public class PolyArmApiClient : HttpClient
 
                         // The reconnect delay only reaches this reset; nothing here ever raises it
                         // above 2 seconds.
-                        retryDelay = TimeSpan.FromSeconds(2);
+                        retryDelay = CommandStream.FirstRetryDelay;
                     }
                 }
             }
