@@ -35,7 +35,7 @@ class Program
 
         var logPath = Path.Combine(armConfiguration.LogBaseDir, "log-arm-" + armConfiguration.ArmId);
 
-        var logger = new LoggerConfiguration();
+        var loggerConfig = new LoggerConfiguration();
         // A child host takes the flag its launcher passed on. Otherwise && binds before ||, so
         // verbose means no arguments in an interactive session, or an explicit --verbose.
         var verbose = hostArgs?.Verbose
@@ -46,7 +46,7 @@ class Program
         {
             Console.WriteLine("Only logging to local console. Level set to Verbose");
 
-            logger = logger
+            loggerConfig = loggerConfig
                 .MinimumLevel.Verbose()
                 .Enrich.FromLogContext()
                 .WriteTo.Console(LogEventLevel.Verbose,
@@ -62,7 +62,7 @@ class Program
             var url = new Uri(new Uri(armConfiguration.OrchestratorApiBaseUrl), "logs/log").ToString();
             // 1048576 * 10 is 10 MiB, for both the HTTP queue and each file. With 20 retained
             // files, each context keeps about 200 MiB on disk.
-            logger = logger.MinimumLevel.Information()
+            loggerConfig = loggerConfig.MinimumLevel.Information()
                 .Enrich.FromLogContext()
                 .WriteTo.Console(LogEventLevel.Verbose,
                     "[{Timestamp:HH:mm:ss} {Level:u3}] [{SourceContext}] {Message:lj}{NewLine}{Exception}")
@@ -85,7 +85,7 @@ class Program
                 );
         }
 
-        Log.Logger = logger.CreateLogger();
+        Log.Logger = loggerConfig.CreateLogger();
         // The file sink is keyed by SourceContext, so the launcher writes log-Launcher.txt and the
         // host writes log-ArmService.txt, never the same file.
         var log = Log.ForContext("SourceContext", hostArgs is null ? "Launcher" : "ArmService", false);
@@ -106,7 +106,7 @@ class Program
         // The switch callback sets this during ApplyCommandLine, before ConstructUsing reads it.
         var dumpEnv = false;
 
-        var runner = HostFactory.Run(x =>
+        var exitCode = HostFactory.Run(x =>
         {
             // No-op handlers make Topshelf's parser accept switches that were already read above.
             x.AddCommandLineSwitch("verbose", f => { });
@@ -151,7 +151,7 @@ class Program
         });
 
         // TopshelfExitCode is an enum, and this converts it to its underlying integer.
-        Environment.ExitCode = (int)runner;
+        Environment.ExitCode = (int)exitCode;
     }
 
     private static void RunHost(ArmConfiguration config, HostArguments hostArgs, Serilog.ILogger logger)

@@ -24,21 +24,21 @@ public class PolyArmConfiguration
         OrchestratorApiBaseUrl = config["OrchestratorApiBaseUrl"]
                                  ?? throw new HostConfigurationException("Configuration missing 'OrchestratorApiBaseUrl'");
         // A missing, unparsable or non-positive value keeps the default of 60 seconds.
-        if (int.TryParse(config["AssemblyExitTimeoutSeconds"], out var to) && to > 0)
+        if (int.TryParse(config["AssemblyExitTimeoutSeconds"], out var timeout) && timeout > 0)
         {
-            AssemblyExitTimeoutSeconds = to;
+            AssemblyExitTimeoutSeconds = timeout;
         }
         // The key read is "SecondsBeforeRestarting", not the property name.
-        if (int.TryParse(config["SecondsBeforeRestarting"], out var no) && no > 0)
+        if (int.TryParse(config["SecondsBeforeRestarting"], out var restart) && restart > 0)
         {
-            SecondsBeforeRestartingFailedArm = no;
+            SecondsBeforeRestartingFailedArm = restart;
         }
         // A value below 1 turns heartbeats off by setting the interval to null; an unparsable
         // value keeps one minute.
-        if (int.TryParse(config["HeartbeatIntervalMinutes"], out int hb))
+        if (int.TryParse(config["HeartbeatIntervalMinutes"], out int minutes))
         {
-            if (hb < 1) { HeartbeatInterval = null; }
-            else { HeartbeatInterval = TimeSpan.FromMinutes(hb); }
+            if (minutes < 1) { HeartbeatInterval = null; }
+            else { HeartbeatInterval = TimeSpan.FromMinutes(minutes); }
         }
     }
 

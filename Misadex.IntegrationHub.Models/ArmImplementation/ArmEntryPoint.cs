@@ -25,12 +25,12 @@ namespace Misadex.IntegrationHub.Models.ArmImplementation
                 if (args.Select(p => p.ToLowerInvariant()).Any(p => p == "--dumpenv"))
                 {
                     Console.WriteLine($"Environment:");
-                    var o = Environment.GetEnvironmentVariables();
-                    foreach (var k in o.Keys)
+                    var variables = Environment.GetEnvironmentVariables();
+                    foreach (var key in variables.Keys)
                     {
                         // Prints every environment variable in full, including any that hold
                         // secrets.
-                        Console.WriteLine("Key: {0}, Value: {1}", k, o[k]);
+                        Console.WriteLine("Key: {0}, Value: {1}", key, variables[key]);
                     }
                 }
                 
@@ -75,8 +75,8 @@ namespace Misadex.IntegrationHub.Models.ArmImplementation
                 {
                     // At end of input the line is null and becomes empty, which matches nothing,
                     // so the loop keeps reading.
-                    var c = (Console.ReadLine() ?? string.Empty).ToUpperInvariant();
-                    switch (c)
+                    var command = (Console.ReadLine() ?? string.Empty).ToUpperInvariant();
+                    switch (command)
                     {
                         case "RELOAD":
                             Console.WriteLine($"Arm {config.ArmId} reloading...");

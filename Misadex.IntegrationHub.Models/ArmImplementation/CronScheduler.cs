@@ -94,12 +94,12 @@ public class CronScheduler
         if (crontabParts.Length != 5)
             return false;
 
-        var cDay = (int)dt.DayOfWeek; //crontab weekday staring from sunday (0)
+        var weekday = (int)dt.DayOfWeek; //crontab weekday staring from sunday (0)
         return checkPart(crontabParts[0], dt.Minute)
                && checkPart(crontabParts[1], dt.Hour)
                && checkPart(crontabParts[2], dt.Day, first: 1)
                && checkPart(crontabParts[3], dt.Month, first: 1)
-               && checkPart(crontabParts[4], cDay, true);
+               && checkPart(crontabParts[4], weekday, true);
     }
 
     /// <param name="first">The field's first value, from which a step counts.</param>
