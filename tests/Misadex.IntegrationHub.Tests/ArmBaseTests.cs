@@ -5,7 +5,7 @@ namespace Misadex.IntegrationHub.Tests;
 
 public class ArmBaseTests
 {
-	/// <summary>J2: DoWork runs every polling interval, and the arm beats as it starts and stops.</summary>
+	/// <summary>DoWork runs every polling interval, and the arm beats as it starts and stops.</summary>
 	[Fact]
 	public async Task PeriodicArmWorksEveryInterval()
 	{
@@ -20,7 +20,7 @@ public class ArmBaseTests
 		Assert.True(beats[^1]["stopped"]!.GetValue<bool>());
 	}
 
-	/// <summary>J2: a refused configuration does no work, and says why in the heartbeat.</summary>
+	/// <summary>A refused configuration does no work, and says why in the heartbeat.</summary>
 	[Fact]
 	public async Task PeriodicArmWithRefusedConfigurationDoesNoWork()
 	{
@@ -34,7 +34,7 @@ public class ArmBaseTests
 		Assert.Contains(await ork.Received("heartbeats", "refused-arm"), b => b["message"]!.GetValue<string>() == "Configuration refused: no target");
 	}
 
-	/// <summary>J3: DoWork runs on the schedule of the configuration, every minute here once the arm is reloaded with it.</summary>
+	/// <summary>DoWork runs on the schedule of the configuration, every minute here once the arm is reloaded with it.</summary>
 	[Fact]
 	public async Task CrontabArmWorksOnItsSchedule()
 	{
@@ -49,7 +49,7 @@ public class ArmBaseTests
 	}
 
 	/// <summary>
-	/// J4: a known payload is handled and answered; an unknown payload type and a failing handler poison their messages;
+	/// A known payload is handled and answered; an unknown payload type and a failing handler poison their messages;
 	/// each status reaches the ork.
 	/// </summary>
 	[Fact]
@@ -75,7 +75,7 @@ public class ArmBaseTests
 	}
 
 	/// <summary>
-	/// J4: reloaded while a handler runs past the stop's wait, the arm goes on with one polling loop, the new one.
+	/// Reloaded while a handler runs past the stop's wait, the arm goes on with one polling loop, the new one.
 	/// </summary>
 	[Fact]
 	public async Task MessageHandlerReloadedDuringALongHandlerPollsWithOneLoop()

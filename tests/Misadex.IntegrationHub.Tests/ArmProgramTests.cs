@@ -6,7 +6,7 @@ namespace Misadex.IntegrationHub.Tests;
 public class ArmProgramTests
 {
 	/// <summary>
-	/// J1: the example arm program, started as an arm service starts it, fetches its configuration, handles a message
+	/// The example arm program, started as an arm service starts it, fetches its configuration, handles a message
 	/// posted for it, beats, and answers STATS and EXIT on its console.
 	/// </summary>
 	[Fact]

@@ -65,7 +65,7 @@ public class ArmServiceTests
 	}
 
 	/// <summary>
-	/// J11-J13, J15: the installed service started as its launcher runs its host, which runs the arm from the ork's
+	/// The installed service started as its launcher runs its host, which runs the arm from the ork's
 	/// package; custom command 1 reloads the arm, a command from the ork is carried out and acknowledged, heartbeats and
 	/// logs reach the ork and the log files, and SIGTERM stops it all.
 	/// </summary>
@@ -95,7 +95,7 @@ public class ArmServiceTests
 	}
 
 	/// <summary>
-	/// J11, J17: a host that ends without stopping its arm (here killed) takes the arm along, and the new host the
+	/// A host that ends without stopping its arm (here killed) takes the arm along, and the new host the
 	/// launcher starts runs the one arm.
 	/// </summary>
 	[Fact]
@@ -117,7 +117,7 @@ public class ArmServiceTests
 	}
 
 	/// <summary>
-	/// J12, J13, J16: an arm service without a pool carries out each command once and acknowledges it once, and forwards
+	/// An arm service without a pool carries out each command once and acknowledges it once, and forwards
 	/// the arm's notifications to its Monitor.
 	/// </summary>
 	[Fact]
@@ -144,7 +144,7 @@ public class ArmServiceTests
 		await service.Release();
 	}
 
-	/// <summary>J16: no settings, a disabled Monitor and incomplete settings give the connection that reports nothing.</summary>
+	/// <summary>No settings, a disabled Monitor and incomplete settings give the connection that reports nothing.</summary>
 	[Fact]
 	public void MonitorIsReportedToOnlyWhenEnabledAndComplete()
 	{

@@ -23,7 +23,7 @@ public class ExternalArmTests
 		config.OrchestratorApiBaseUrl = OrkStandIn.Instance.BaseUrl;
 	}
 
-	/// <summary>J7: the host starts the arm, carries out a command from the ork's stream and acknowledges it once.</summary>
+	/// <summary>The host starts the arm, carries out a command from the ork's stream and acknowledges it once.</summary>
 	[Fact]
 	public async Task HostedArmCarriesOutCommandsAndAcknowledgesThem()
 	{
@@ -39,7 +39,7 @@ public class ExternalArmTests
 		await app.StopAsync();
 	}
 
-	/// <summary>J7: an arm that fails for good is started again after the restart delay.</summary>
+	/// <summary>An arm that fails for good is started again after the restart delay.</summary>
 	[Fact]
 	public async Task HostStartsAFailedArmAgain()
 	{
@@ -82,7 +82,7 @@ public class ExternalArmTests
 
 	public record PublisherConfig(string Name);
 
-	/// <summary>J8: a publisher sends through the ork, with and without a routing key.</summary>
+	/// <summary>A publisher sends through the ork, with and without a routing key.</summary>
 	[Fact]
 	public async Task PublisherSendsThroughTheOrk()
 	{
@@ -105,7 +105,7 @@ public class ExternalArmTests
 		Assert.Equal("route-1", sent.Single(m => m["id"]!.GetValue<Guid>() == routed)["routingKey"]!.GetValue<string>());
 	}
 
-	/// <summary>J9: only the events of this arm reach the ork's log.</summary>
+	/// <summary>Only the events of this arm reach the ork's log.</summary>
 	[Fact]
 	public async Task LogSinkShipsTheEventsOfItsArm()
 	{

@@ -4,7 +4,7 @@ namespace Misadex.IntegrationHub.Tests;
 
 public class HeartbeatTrackerTests
 {
-	/// <summary>J6: the tracker beats every interval with its counts, and once more when told it stopped.</summary>
+	/// <summary>The tracker beats every interval with its counts, and once more when told it stopped.</summary>
 	[Fact]
 	public async Task TrackerBeatsEveryIntervalWithItsCounts()
 	{

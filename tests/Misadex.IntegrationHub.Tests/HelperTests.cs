@@ -10,7 +10,7 @@ namespace Misadex.IntegrationHub.Tests;
 
 public class HelperTests
 {
-	/// <summary>J10: a notification sent on standard output is read back from its line.</summary>
+	/// <summary>A notification sent on standard output is read back from its line.</summary>
 	[Fact]
 	public void NotificationIsSentAsALineThatParsesBack()
 	{

@@ -10,7 +10,7 @@ public class OrkApiClientTests
 {
 	public record State(int Count);
 
-	/// <summary>J5: every call of the client, against the stand-in.</summary>
+	/// <summary>Every call of the client, against the stand-in.</summary>
 	[Fact]
 	public async Task ClientMakesEveryCallOfTheContract()
 	{

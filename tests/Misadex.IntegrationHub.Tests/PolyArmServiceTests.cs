@@ -16,7 +16,7 @@ public class PolyArmServiceTests
 	private static async Task<bool> started(string armId) => await starts(armId) > 0;
 
 	/// <summary>
-	/// J17, J18, J20: the pool started as its launcher runs its host, which runs the enabled arms of the pool and not the
+	/// The pool started as its launcher runs its host, which runs the enabled arms of the pool and not the
 	/// disabled one; the pool beats as a pool, and each log entry carries its arm's id; SIGTERM stops it all.
 	/// </summary>
 	[Fact]
@@ -42,7 +42,7 @@ public class PolyArmServiceTests
 	}
 
 	/// <summary>
-	/// J19: Reload releases an arm removed from the pool, starts again one with a new API key or a changed enabled flag,
+	/// Reload releases an arm removed from the pool, starts again one with a new API key or a changed enabled flag,
 	/// starts a new one, and is handled and acknowledged once; Restart stops the arms and starts them again.
 	/// </summary>
 	[Fact]
@@ -92,7 +92,7 @@ public class PolyArmServiceTests
 		Assert.False((await ork.Received("heartbeats", "reconcile-pool"))[^1]["stopped"]!.GetValue<bool>());
 	}
 
-	/// <summary>J19: a stop while the command listener waits to listen again, after the stream failed, ends it quietly.</summary>
+	/// <summary>A stop while the command listener waits to listen again, after the stream failed, ends it quietly.</summary>
 	[Fact]
 	public async Task CommandListenerStoppedWhileWaitingToListenAgainEnds()
 	{

@@ -17,7 +17,7 @@ public class SelfUpdateTests
 	private static HostUpdater updater(HostFolders folders, HttpClient client, Func<UpdateLockState>? readLock = null) =>
 		new("ExampleArm", "/arm", folders, new Version(0, 9), client, readLock ?? unlocked, Log.Logger, []);
 
-	/// <summary>J14: the released version is downloaded, checked, unpacked and requested for the launcher.</summary>
+	/// <summary>The released version is downloaded, checked, unpacked and requested for the launcher.</summary>
 	[Fact]
 	public async Task ReleasedVersionIsTakenAndRequested()
 	{
@@ -129,7 +129,7 @@ public class SelfUpdateTests
 	}
 
 	/// <summary>
-	/// J11, J14: the launcher starts the host again when it fails, passes RELOAD on, switches to the version the host
+	/// The launcher starts the host again when it fails, passes RELOAD on, switches to the version the host
 	/// took and keeps it when it reports healthy, goes back when it does not, and stops the host with STOP.
 	/// </summary>
 	[Fact]
