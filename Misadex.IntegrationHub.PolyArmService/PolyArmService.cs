@@ -114,7 +114,7 @@ public class PolyArmService
             try
             {
                 // Only arms enabled at the last fetch were started, so only those are stopped.
-                // Initialize passes false because the Update command already stopped all arms.
+                // Initialize passes false because the Restart command already stopped all arms.
                 if (stopFirst && previous.Enabled)
                     await svc.Stop(true);
                 await svc.Release();
